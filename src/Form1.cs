@@ -55,8 +55,7 @@ namespace em2gsf
 				}
 				// Counts the records of the new file by kind.
 				int pings = 0, profiles = 0, comments = 0;
-				GsfCppContext* gsf = (GsfCppContext*)Module1.AllocateMemory((uint)sizeof(GsfCppContext));
-				Marshal.Copy(new byte[sizeof(GsfCppContext)], 0, (IntPtr)gsf, sizeof(GsfCppContext));
+				GsfCppContext* gsf = (GsfCppContext*)Module1.AllocateZeroed(sizeof(GsfCppContext));
 				Module1.OpenGsfFile(gsf, (sbyte*)gsfFile, 2);
 				for (Module1.ReadGsfRecord(gsf); *(int*)gsf >= 0; Module1.ReadGsfRecord(gsf))
 				{

@@ -11,14 +11,21 @@ internal partial class Module1
 		*(int*)e = gsfOpen(filename, mode, (int*)((byte*)e + 3824));
 	}
 
+	/// <summary>A zeroed block from the crt heap.</summary>
+	internal unsafe static void* AllocateZeroed(int size)
+	{
+		void* block = AllocateMemory((uint)size);
+		Marshal.Copy(new byte[size], 0, (System.IntPtr)block, size);
+		return block;
+	}
+
 	/// <summary>
 	/// Opens an EM file: a zeroed datagram from the crt heap with its stream at offset 69284, and
 	/// the byte order found. Returns null when the file does not open.
 	/// </summary>
 	internal unsafe static datagram* OpenDatagramFile(sbyte* filename)
 	{
-		datagram* e = (datagram*)AllocateMemory((uint)sizeof(datagram));
-		Marshal.Copy(new byte[sizeof(datagram)], 0, (System.IntPtr)e, sizeof(datagram));
+		datagram* e = (datagram*)AllocateZeroed(sizeof(datagram));
 		BasicStream* stream = ConstructStream((BasicStream*)@new((uint)sizeof(BasicStream)), 1);
 		*(int*)((byte*)e + 69284) = (int)stream;
 		// 33: binary input; 64: shared.
@@ -425,8 +432,7 @@ internal partial class Module1
 		{
 			return -1;
 		}
-		GsfCppContext* gsf = (GsfCppContext*)AllocateMemory((uint)sizeof(GsfCppContext));
-		Marshal.Copy(new byte[sizeof(GsfCppContext)], 0, (System.IntPtr)gsf, sizeof(GsfCppContext));
+		GsfCppContext* gsf = (GsfCppContext*)AllocateZeroed(sizeof(GsfCppContext));
 		OpenGsfFile(gsf, gsfFile, 1);
 		if (*(int*)gsf != 0)
 		{

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.InteropServices;
 using NativeInterop;
 using Xunit;
 
@@ -89,8 +88,7 @@ public unsafe class ConvertTests
 	[Fact]
 	public void InterpolationHoldsTheEndsOfASeries()
 	{
-		var e = (datagram*)Module1.AllocateMemory((uint)sizeof(datagram));
-		Marshal.Copy(new byte[sizeof(datagram)], 0, (System.IntPtr)e, sizeof(datagram));
+		var e = (datagram*)Module1.AllocateZeroed(sizeof(datagram));
 		Assert.Equal(0, Module1.InterpolateSeries(e, 32, 68, 124, 5));
 		int* offsets = stackalloc int[2] { 68, 124 };
 		int* values = stackalloc int[2];

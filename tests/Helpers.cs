@@ -112,8 +112,7 @@ internal static unsafe class Native
 	// A zeroed GsfCpp object from the crt heap, opened on the file.
 	internal static GsfCppContext* Open(string path, int mode)
 	{
-		var gsf = (GsfCppContext*)Module1.AllocateMemory((uint)sizeof(GsfCppContext));
-		Marshal.Copy(new byte[sizeof(GsfCppContext)], 0, (IntPtr)gsf, sizeof(GsfCppContext));
+		var gsf = (GsfCppContext*)Module1.AllocateZeroed(sizeof(GsfCppContext));
 		Module1.OpenGsfFile(gsf, Ansi(path), mode);
 		return gsf;
 	}
