@@ -241,6 +241,20 @@ internal partial class Module1
 		return linear_interpolate(x, y, i, time);
 	}
 
+	/// <summary>Stores a yyyymmdd date and ms since midnight at target: int64 seconds, int nanoseconds.</summary>
+	internal unsafe static void StoreTime(datagram* e, uint date, uint ms, byte* target)
+	{
+		*(long*)target = pc(e, date) + ms / 1000;
+		*(int*)(target + 8) = (int)(ms % 1000 * 1000000);
+	}
+
+	/// <summary>Stores the latitude and longitude (degrees) at a time at target, two doubles.</summary>
+	internal unsafe static void StorePosition(datagram* e, int time, byte* target)
+	{
+		*(double*)target = InterpolateSeries(e, 32, 68, 124, time) / 2E7;
+		*(double*)(target + 8) = InterpolateSeries(e, 32, 68, 176, time) / 1E7;
+	}
+
 	/// <summary>
 	/// Starts a ping for a datagram whose ping counter differs from the one being gathered, first
 	/// writing the gathered ping.
@@ -257,11 +271,9 @@ internal partial class Module1
 		*(int*)((byte*)gsf + 67836) = 1;
 		uint date = *(uint*)((byte*)e + 68360);
 		uint ms = *(uint*)((byte*)e + 68364);
-		*(long*)((byte*)gsf + 104) = pc(e, date) + ms / 1000;
-		*(int*)((byte*)gsf + 112) = (int)(ms % 1000 * 1000000);
+		StoreTime(e, date, ms, (byte*)gsf + 104);
 		int time = ComputeElapsedMilliseconds(e, date, ms);
-		*(double*)((byte*)gsf + 120) = InterpolateSeries(e, 32, 68, 124, time) / 2E7;
-		*(double*)((byte*)gsf + 128) = InterpolateSeries(e, 32, 68, 176, time) / 1E7;
+		StorePosition(e, time, (byte*)gsf + 120);
 		*(double*)((byte*)gsf + 168) = InterpolateSeries(e, 40, 180, 68408, time) / 100.0;
 		*(double*)((byte*)gsf + 176) = InterpolateSeries(e, 40, 180, 232, time) / 100.0;
 		*(double*)((byte*)gsf + 184) = InterpolateSeries(e, 40, 180, 68528, time) / 100.0;
@@ -353,8 +365,8 @@ internal partial class Module1
 		int transmit = GetUInt16(e, body + 2);
 		int receive = GetUInt16(e, body + 4);
 		StartPing(gsf, e, receive);
-		int beams2 = PingBeams(gsf, receive);
-		for (int i = 0; i < beams2; i++)
+		int receiveBeams = PingBeams(gsf, receive);
+		for (int i = 0; i < receiveBeams; i++)
 		{
 			byte* beam = body + 16 + transmit * 24 + i * 16;
 			((double*)*(int*)((byte*)gsf + 712))[i] = GetFloat(e, beam + 8);
@@ -397,14 +409,11 @@ internal partial class Module1
 		uint profileTime = GetUInt32(e, body + 4);
 		int count = GetUInt16(e, body + 8);
 		double resolution = GetUInt16(e, body + 10) / 100.0;
+		uint date = *(uint*)((byte*)e + 68360);
 		uint ms = *(uint*)((byte*)e + 68364);
-		*(long*)((byte*)gsf + 1296) = pc(e, GetUInt32(e, body)) + profileTime / 1000;
-		*(int*)((byte*)gsf + 1304) = (int)(profileTime % 1000 * 1000000);
-		*(long*)((byte*)gsf + 1312) = pc(e, *(uint*)((byte*)e + 68360)) + ms / 1000;
-		*(int*)((byte*)gsf + 1320) = (int)(ms % 1000 * 1000000);
-		int time = ComputeElapsedMilliseconds(e, *(uint*)((byte*)e + 68360), ms);
-		*(double*)((byte*)gsf + 1328) = InterpolateSeries(e, 32, 68, 124, time) / 2E7;
-		*(double*)((byte*)gsf + 1336) = InterpolateSeries(e, 32, 68, 176, time) / 1E7;
+		StoreTime(e, GetUInt32(e, body), profileTime, (byte*)gsf + 1296);
+		StoreTime(e, date, ms, (byte*)gsf + 1312);
+		StorePosition(e, ComputeElapsedMilliseconds(e, date, ms), (byte*)gsf + 1328);
 		FreeMemory((void*)*(int*)((byte*)gsf + 1348));
 		FreeMemory((void*)*(int*)((byte*)gsf + 1352));
 		double* depth = (double*)AllocateMemory((uint)(count * 8));
