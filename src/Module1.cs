@@ -856,11 +856,11 @@ internal partial class Module1
 		}
 		if (*(int*)((byte*)e + 68448) != 0)
 		{
-			FreeMemory((void*)*(int*)((byte*)e + 68544));
+			FreeMemory((void*)*(int*)((byte*)e + 68448));
 		}
 		if (*(int*)((byte*)e + 68488) != 0)
 		{
-			FreeMemory((void*)*(int*)((byte*)e + 68448));
+			FreeMemory((void*)*(int*)((byte*)e + 68488));
 		}
 		if (*(int*)((byte*)e + 68376) != 0)
 		{
