@@ -1353,12 +1353,11 @@ internal partial class Module1
 		int num4 = 0;
 		*(double*)value = 0.0;
 		*(double*)offset = 0.0;
-		// Skips leading entries whose mask byte is 1. If every entry up to num-1 is masked, scale
-		// and offset stay 0.0. The last entry is never tested here, so num must be at least 2 for
-		// the scan to stop at the range check.
+		// Skips leading entries whose mask byte is 1. If every entry is masked, scale and offset
+		// stay 0.0.
 		while (*(valmask + num4) == 1)
 		{
-			if (++num4 == num - 1)
+			if (++num4 == num)
 			{
 				return;
 			}

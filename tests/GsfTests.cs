@@ -98,5 +98,10 @@ public unsafe class GsfTests
 		values[2] = 5;
 		Module1.ComputeScaleRange(null, values, mask, 3, 16, 1, &scale, &offset);
 		Assert.Equal(-3, offset);
+		// Only the last value is unmasked: it still gives the range.
+		mask[1] = 1;
+		Module1.ComputeScaleRange(null, values, mask, 3, 16, 0, &scale, &offset);
+		Assert.Equal(1.0, scale);
+		Assert.Equal(-5, offset);
 	}
 }
