@@ -1022,8 +1022,8 @@ internal partial class Module1
 	{
 		// Integer linear interpolation between points i and i+1. When both x values are equal it
 		// returns y[i] to avoid dividing by zero. Example: x = 0,10, y = 100,200, ri = 5 gives
-		// 150. The product (ri-x[i])*(y[i+1]-y[i]) can overflow int for large spans.
-		int result = ((x[i + 1] != x[i]) ? (y[i] + (ri - x[i]) * (y[i + 1] - y[i]) / (x[i + 1] - x[i])) : (y[i]));
+		// 150. The product (ri-x[i])*(y[i+1]-y[i]) is taken in 64 bits, as large spans overflow int.
+		int result = ((x[i + 1] != x[i]) ? ((int)(y[i] + (long)(ri - x[i]) * (y[i + 1] - y[i]) / (x[i + 1] - x[i]))) : (y[i]));
 		return result;
 	}
 

@@ -103,5 +103,10 @@ public unsafe class ConvertTests
 		Assert.Equal(3 * 2500 + 3 * 20, Module1.InterpolateSeries(e, 32, 68, 124, 1000 + 2500 + 20));
 		Assert.Equal(3 * 99 * 99, Module1.InterpolateSeries(e, 32, 68, 124, 1000 + 99 * 99));
 		Assert.Equal(3 * 99 * 99, Module1.InterpolateSeries(e, 32, 68, 124, 1000000));
+		// A fix 100 s later and 90000 units on: the product of the two spans is past an int's range.
+		values[0] = 1000 + 99 * 99 + 100000;
+		values[1] = 3 * 99 * 99 + 90000;
+		Module1.AppendSample(e, 32, offsets, values, 2);
+		Assert.Equal(3 * 99 * 99 + 45000, Module1.InterpolateSeries(e, 32, 68, 124, 1000 + 99 * 99 + 50000));
 	}
 }
