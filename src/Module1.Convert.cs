@@ -47,12 +47,12 @@ internal partial class Module1
 		FreeMemory(e);
 	}
 
-	internal unsafe static void nw(datagram* e)
+	internal unsafe static void RewindDatagramFile(datagram* e)
 	{
 		SeekView((StringView*)*(int*)((byte*)e + 69284), 0, 0);
 	}
 
-	internal unsafe static uint of(datagram* e)
+	internal unsafe static uint ReadUInt32(datagram* e)
 	{
 		uint num = 0;
 		ReadChars((StringView*)*(int*)((byte*)e + 69284), (sbyte*)&num, 4);
@@ -64,7 +64,7 @@ internal partial class Module1
 	}
 
 	/// <summary>The time in seconds at midnight of a yyyymmdd date.</summary>
-	internal unsafe static long pc(datagram* e, uint date)
+	internal unsafe static long DateToSeconds(datagram* e, uint date)
 	{
 		TimeStruct time = default(TimeStruct);
 		*((int*)&time + 3) = (int)(date % 100);
@@ -106,7 +106,7 @@ internal partial class Module1
 	internal unsafe static bool ReadDatagram(datagram* e)
 	{
 		ios_base* stream = (ios_base*)*(int*)((byte*)e + 69284);
-		uint length = of(e);
+		uint length = ReadUInt32(e);
 		if (!IsStreamGood(stream) || length < 16)
 		{
 			return false;
@@ -208,7 +208,7 @@ internal partial class Module1
 				}
 			}
 		}
-		nw(e);
+		RewindDatagramFile(e);
 	}
 
 	/// <summary>
@@ -244,7 +244,7 @@ internal partial class Module1
 	/// <summary>Stores a yyyymmdd date and ms since midnight at target: int64 seconds, int nanoseconds.</summary>
 	internal unsafe static void StoreTime(datagram* e, uint date, uint ms, byte* target)
 	{
-		*(long*)target = pc(e, date) + ms / 1000;
+		*(long*)target = DateToSeconds(e, date) + ms / 1000;
 		*(int*)(target + 8) = (int)(ms % 1000 * 1000000);
 	}
 

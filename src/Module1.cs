@@ -882,17 +882,17 @@ internal partial class Module1
 
 	internal unsafe static void ProcessDatagramSize(datagram* e)
 	{
-		nw(e);
-		uint num = of(e);
+		RewindDatagramFile(e);
+		uint num = ReadUInt32(e);
 		// A size above 64000, the same limit as the buffer passed to gsfRead, sets the flag byte
 		// at offset 1 and reads the size again.
 		if (num > 64000)
 		{
 			*((byte*)e + 1) = 1;
-			nw(e);
-			num = of(e);
+			RewindDatagramFile(e);
+			num = ReadUInt32(e);
 		}
-		nw(e);
+		RewindDatagramFile(e);
 	}
 
 	internal unsafe static sbyte* EnsureDatagramCapacity(datagram* e, int value)
@@ -958,15 +958,15 @@ internal partial class Module1
 	/// since that base. A stored base of 0 counts as unset, so a real base time of 0 would be reset
 	/// on the next call. The int cast wraps after about 24.8 days.
 	/// </summary>
-	internal unsafe static int ComputeElapsedMilliseconds(datagram* e, uint seconds, uint milliseconds)
+	internal unsafe static int ComputeElapsedMilliseconds(datagram* e, uint date, uint milliseconds)
 	{
 		// The base is taken from the first datagram seen, so elapsed times are relative to the
 		// start of the recording.
 		if (*(long*)((byte*)e + 16) == 0)
 		{
-			*(long*)((byte*)e + 16) = pc(e, seconds);
+			*(long*)((byte*)e + 16) = DateToSeconds(e, date);
 		}
-		int result = (int)((pc(e, seconds) - *(long*)((byte*)e + 16)) * 1000 + milliseconds);
+		int result = (int)((DateToSeconds(e, date) - *(long*)((byte*)e + 16)) * 1000 + milliseconds);
 		return result;
 	}
 
@@ -1409,7 +1409,7 @@ internal partial class Module1
 		*(int*)((byte*)gsf + 3248) = 6;
 		*(int*)((byte*)gsf + 2964) = *(int*)((byte*)mbprofh + 68376);
 		*(int*)((byte*)gsf + 2960) = *(int*)((byte*)mbprofh + 68380);
-		*(long*)((byte*)gsf + 2944) = pc(mbprofh, *(uint*)((byte*)mbprofh + 68360));
+		*(long*)((byte*)gsf + 2944) = DateToSeconds(mbprofh, *(uint*)((byte*)mbprofh + 68360));
 		// Splits the millisecond count into whole seconds added to the time value, and a
 		// remainder. Example: 2500 ms adds 2 s and leaves 500.
 		uint num = *(uint*)((byte*)mbprofh + 68364) / 1000;
