@@ -316,7 +316,7 @@ internal partial class Module1
 	}
 
 	/// <summary>'D' depth.</summary>
-	internal unsafe static void qc(GsfCppContext* gsf, datagram* e)
+	internal unsafe static void ConvertDepthDatagram(GsfCppContext* gsf, datagram* e)
 	{
 		byte* body = (byte*)*(int*)((byte*)e + 24);
 		StartPing(gsf, e, body[7]);
@@ -341,7 +341,7 @@ internal partial class Module1
 	}
 
 	/// <summary>'X' XYZ 88 and 'N' raw range and angle 78.</summary>
-	internal unsafe static void qb(GsfCppContext* gsf, datagram* e)
+	internal unsafe static void ConvertBeamDatagram(GsfCppContext* gsf, datagram* e)
 	{
 		byte* body = (byte*)*(int*)((byte*)e + 24);
 		if (*((sbyte*)e + 8) == 88)
@@ -375,7 +375,7 @@ internal partial class Module1
 	}
 
 	/// <summary>'S' seabed image: the mean of each listed beam's samples.</summary>
-	internal unsafe static void qe(GsfCppContext* gsf, datagram* e)
+	internal unsafe static void ConvertSeabedImageDatagram(GsfCppContext* gsf, datagram* e)
 	{
 		byte* body = (byte*)*(int*)((byte*)e + 24);
 		int count = body[15];
@@ -399,7 +399,7 @@ internal partial class Module1
 	}
 
 	/// <summary>'U' sound speed profile, written as a sound velocity profile record.</summary>
-	internal unsafe static void qf(GsfCppContext* gsf, datagram* e)
+	internal unsafe static void ConvertSoundSpeedDatagram(GsfCppContext* gsf, datagram* e)
 	{
 		byte* body = (byte*)*(int*)((byte*)e + 24);
 		if (*(int*)((byte*)gsf + 67832) != *(ushort*)((byte*)e + 68368))

@@ -1222,7 +1222,7 @@ internal partial class Module1
 		sbyte type = (sbyte)(*((byte*)datagramIn + 8));
 		if (type == 68)
 		{
-			qc(e, datagramIn);
+			ConvertDepthDatagram(e, datagramIn);
 			return;
 		}
 		if (type == 73)
@@ -1232,17 +1232,17 @@ internal partial class Module1
 		}
 		if (type == 78 || type == 88)
 		{
-			qb(e, datagramIn);
+			ConvertBeamDatagram(e, datagramIn);
 			return;
 		}
 		if (type == 83)
 		{
-			qe(e, datagramIn);
+			ConvertSeabedImageDatagram(e, datagramIn);
 			return;
 		}
 		if (type == 85)
 		{
-			qf(e, datagramIn);
+			ConvertSoundSpeedDatagram(e, datagramIn);
 			return;
 		}
 	}
