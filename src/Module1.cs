@@ -1,4 +1,4 @@
-using b;
+using CrtImplementationDetails;
 using em2gsf;
 using NativeInterop;
 using System;
@@ -483,13 +483,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsExitPending()
 	{
-		return lc() && !ew || ld() && !ey && __native_startup_state == __enative_startup_state.__uninitialized;
+		return HasPerProcess() && !PerProcessInitialized || HasNative() && !NativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsExitFlagSet()
 	{
-		return ex;
+		return ExitCallbackRan;
 	}
 
 	internal static void ResetExitCallbackRegistered()
@@ -530,7 +530,7 @@ internal partial class Module1
 	internal unsafe static void OnDefaultAppDomainLoadFailed(LanguageSupport* e)
 	{
 		SetGCHandleTarget((NativeHandleBlock*)e, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		lg();
+		InitializeProcessExitList();
 	}
 
 	[DebuggerStepThrough]
@@ -548,16 +548,16 @@ internal partial class Module1
 	internal unsafe static int OnProcessExit(void* cookie)
 	{
 		_exit_callback();
-		ew = false;
-		// The C runtime is shut down only if fh was set. The startup state is then reset so a
+		PerProcessInitialized = false;
+		// The C runtime is shut down only if the module started it. The startup state is then reset so a
 		// later start reinitialises it.
-		if (fh)
+		if (CrtStartedByModule)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			fh = false;
+			CrtStartedByModule = false;
 		}
-		ey = false;
+		NativeInitialized = false;
 		return 0;
 	}
 
@@ -571,11 +571,11 @@ internal partial class Module1
 		{
 			// The decrement pairs with the increment in InvokeNativeModuleLoad. Only the last
 			// unload runs the final teardown.
-			bool flag = Interlocked.Decrement(ref ez) == 0;
+			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 			_app_exit_callback();
 			if (flag)
 			{
-				lx();
+				RunProcessExit();
 			}
 		}
 	}
@@ -586,11 +586,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref ez) == 0;
+			bool flag = Interlocked.Decrement(ref LoadCount) == 0;
 			RunAppExitCallback();
 			if (flag)
 			{
-				lx();
+				RunProcessExit();
 			}
 		}
 		catch (Exception ex)
@@ -621,10 +621,10 @@ internal partial class Module1
 			{
 				// The increment sits in a finally so a thread abort cannot land between the count
 				// change and the flag. This keeps the failure path's decrement matched.
-				Interlocked.Increment(ref ez);
+				Interlocked.Increment(ref LoadCount);
 				flag = true;
 			}
-			lu(e);
+			InitializeModule(e);
 		}
 		catch (Exception ex)
 		{
@@ -696,18 +696,18 @@ internal partial class Module1
 
 	internal unsafe static void RegisterAtExitCallback()
 	{
-		_atexit_m_appdomain((delegate*<void>)(&mn));
+		_atexit_m_appdomain((delegate*<void>)(&ExitCallback));
 	}
 
 	[DebuggerStepThrough]
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool EnsureAtExitTable()
 	{
-		if (!mj())
+		if (!IsAtExitTableReady())
 		{
-			mi();
+			PrepareAtExitTable();
 		}
-		return mj();
+		return IsAtExitTableReady();
 	}
 
 	[DebuggerStepThrough]
@@ -721,9 +721,9 @@ internal partial class Module1
 			// matches the size of 32 stored alongside. The begin and end pointers start equal, so
 			// the list is empty.
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
-			fp = (delegate*<void>*)intPtr.ToPointer();
-			fo = fp;
-			fn = 32u;
+			__onexitbegin_m = (delegate*<void>*)intPtr.ToPointer();
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32u;
 			result = 1;
 		}
 		return result;
@@ -749,7 +749,7 @@ internal partial class Module1
 	internal unsafe static void ResetAndStoreValue(GcHandleSlot* e, object value)
 	{
 		*(int*)e = 0;
-		mv(e, value);
+		StoreValue(e, value);
 	}
 
 	[DebuggerStepThrough]

@@ -1,10 +1,10 @@
-using b;
+using CrtImplementationDetails;
 using System;
 using System.Runtime.InteropServices;
 
 // The module-support types and the state that Module1's load and exit paths use.
 // Nothing in the program's start calls this machinery.
-namespace b
+namespace CrtImplementationDetails
 {
 	internal struct Progress
 	{
@@ -43,69 +43,69 @@ internal partial class Module1
 
 	internal static __enative_startup_state __native_startup_state;
 
-	internal static bool ew;
+	internal static bool PerProcessInitialized;
 
-	internal static bool ey;
+	internal static bool NativeInitialized;
 
-	internal static bool ex;
+	internal static bool ExitCallbackRan;
 
-	internal static bool fh;
+	internal static bool CrtStartedByModule;
 
-	internal static int ez;
+	internal static int LoadCount;
 
-	internal static unsafe delegate*<void>* fp;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
 
-	internal static unsafe delegate*<void>* fo;
+	internal static unsafe delegate*<void>* __onexitend_m;
 
-	internal static uint fn;
+	internal static uint __exit_list_size_m;
 
 	internal static bool AtExitTableReady;
 
-	internal static bool lc()
+	internal static bool HasPerProcess()
 	{
 		return true;
 	}
 
-	internal static bool ld()
+	internal static bool HasNative()
 	{
 		return true;
 	}
 
-	internal static bool mj()
+	internal static bool IsAtExitTableReady()
 	{
 		return AtExitTableReady;
 	}
 
-	internal static void mi()
+	internal static void PrepareAtExitTable()
 	{
 		AtExitTableReady = true;
 	}
 
-	internal static void lg()
+	internal static void InitializeProcessExitList()
 	{
 		_initatexit_m();
 	}
 
-	internal unsafe static void lu(LanguageSupport* e)
+	internal unsafe static void InitializeModule(LanguageSupport* e)
 	{
 		_initatexit_app_domain();
 		RegisterAtExitCallback();
-		ew = true;
-		ey = true;
+		PerProcessInitialized = true;
+		NativeInitialized = true;
 		__native_startup_state = __enative_startup_state.__initialized;
 	}
 
-	internal unsafe static void lx()
+	internal unsafe static void RunProcessExit()
 	{
 		OnProcessExit(null);
 	}
 
-	internal static void mn()
+	internal static void ExitCallback()
 	{
-		ex = true;
+		ExitCallbackRan = true;
 	}
 
-	internal unsafe static void mv(GcHandleSlot* e, object value)
+	internal unsafe static void StoreValue(GcHandleSlot* e, object value)
 	{
 		*(int*)e = (int)(IntPtr)GCHandle.Alloc(value);
 	}
@@ -131,7 +131,7 @@ internal partial class Module1
 
 	internal unsafe static void _exit_callback()
 	{
-		RunExitList(fp, ref fo);
+		RunExitList(__onexitbegin_m, ref __onexitend_m);
 	}
 
 	// Runs the functions of an exit list, the last registered first, and empties it.
