@@ -444,7 +444,7 @@ internal partial class Module1
 	public static extern double fabs(double value);
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsDllMainReasonUnset()
+	internal static bool IsDllMainReasonSet()
 	{
 		return __native_dllmain_reason != uint.MaxValue;
 	}
@@ -462,7 +462,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsVcclritReasonUnset()
+	internal static bool IsVcclritReasonSet()
 	{
 		return __native_vcclrit_reason != uint.MaxValue;
 	}
@@ -481,7 +481,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool IsExitPending()
+	internal static bool NeedsInitialization()
 	{
 		return HasPerProcess() && !PerProcessInitialized || HasNative() && !NativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized;
 	}
@@ -527,14 +527,14 @@ internal partial class Module1
 		StartupState = default(Progress.State);
 	}
 
-	internal unsafe static void OnDefaultAppDomainLoadFailed(LanguageSupport* e)
+	internal unsafe static void InitializeDefaultAppDomain(LanguageSupport* e)
 	{
 		SetGCHandleTarget((NativeHandleBlock*)e, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeProcessExitList();
 	}
 
 	[DebuggerStepThrough]
-	internal unsafe static void OnUnloadRegistrationFailed(LanguageSupport* e)
+	internal unsafe static void RegisterUnloadHandler(LanguageSupport* e)
 	{
 		SetGCHandleTarget((NativeHandleBlock*)e, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(OnAppDomainUnload));
@@ -582,7 +582,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void OnUnloadFailure(LanguageSupport* e, Exception innerException)
+	internal unsafe static void OnLoadFailure(LanguageSupport* e, Exception innerException)
 	{
 		try
 		{
@@ -633,7 +633,7 @@ internal partial class Module1
 			// the real number of loads.
 			if (flag)
 			{
-				OnUnloadFailure(e, ex2);
+				OnLoadFailure(e, ex2);
 			}
 			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), ex2);
 		}
@@ -642,7 +642,7 @@ internal partial class Module1
 			Exception exception = null;
 			if (flag)
 			{
-				OnUnloadFailure(e, null);
+				OnLoadFailure(e, null);
 			}
 			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), exception);
 		}
@@ -1061,7 +1061,7 @@ internal partial class Module1
 
 	internal static double pow(double _X, int _Y)
 	{
-		double result = PowerOfTwo(_X, _Y);
+		double result = IntegerPower(_X, _Y);
 		return result;
 	}
 
@@ -1455,7 +1455,7 @@ internal partial class Module1
 	/// negative _Y returns the reciprocal. Negating int.MinValue still gives the right magnitude
 	/// through the uint cast.
 	/// </summary>
-	internal static double PowerOfTwo(double _X, int _Y)
+	internal static double IntegerPower(double _X, int _Y)
 	{
 		uint num = ((_Y >= 0) ? (uint)_Y : (uint)(-_Y));
 		double num2 = 1.0;
