@@ -595,8 +595,7 @@ internal partial class Module1
 		}
 		catch (Exception ex)
 		{
-			Exception ex2 = ex;
-			ThrowNestedModuleLoadException(innerException, ex2);
+			ThrowNestedModuleLoadException(innerException, ex);
 		}
 		catch
 		{
@@ -628,23 +627,21 @@ internal partial class Module1
 		}
 		catch (Exception ex)
 		{
-			Exception ex2 = ex;
 			// The unload path runs only if the increment happened, so the counter never goes below
 			// the real number of loads.
 			if (flag)
 			{
-				OnLoadFailure(e, ex2);
+				OnLoadFailure(e, ex);
 			}
-			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), ex2);
+			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), ex);
 		}
 		catch
 		{
-			Exception exception = null;
 			if (flag)
 			{
 				OnLoadFailure(e, null);
 			}
-			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), exception);
+			ThrowModuleLoadException(GetGCHandleTarget((NativeHandleBlock*)e), null);
 		}
 	}
 
@@ -713,9 +710,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (EnsureAtExitTable() == flag)
+		if (EnsureAtExitTable())
 		{
 			// 128 bytes hold 32 function-pointer slots at 4 bytes each on a 32-bit process, which
 			// matches the size of 32 stored alongside. The begin and end pointers start equal, so
@@ -732,8 +728,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (EnsureAtExitTable() == flag)
+		if (EnsureAtExitTable())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)intPtr.ToPointer();
@@ -1050,13 +1045,11 @@ internal partial class Module1
 	[STAThread]
 	internal static int Main(string[] args)
 	{
-		int result = 0;
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
 		// Blocks until the main form closes. The exit code is always 0.
 		Application.Run(new Form1());
-		result = 0;
-		return result;
+		return 0;
 	}
 
 	internal static double pow(double _X, int _Y)
